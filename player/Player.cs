@@ -97,7 +97,7 @@ static class Player
     /// </summary>
     static void Main(string[] args)
     {
-        var scene = Scene.Load(args[0], args.Length > 1 ? ulong.Parse(args[1]) : 300);
+        var scene = Scene.Load(args.Length > 0 ? args[0] : "", args.Length > 1 ? ulong.Parse(args[1]) : 300);
 
         // 入力行は別スレッドで読み、フレームごとに受け取る (null は入力の終わり)
         var lines = new BlockingCollection<string>();
