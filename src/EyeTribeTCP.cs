@@ -142,9 +142,10 @@ public class EyeTribeTCP : MonoBehaviour
         {
             while (running && reader != null)
             {
-                // Blocks until a line arrives; returns null at end of stream, which the empty
-                // check skips, so a closed socket spins this loop until running is false.
+                // Blocks until a line arrives; returns null at end of stream, when the server has
+                // closed the connection and no more lines can come.
                 string line = reader.ReadLine();
+                if (line == null) break;
                 if (!string.IsNullOrEmpty(line))
                 {
                     try

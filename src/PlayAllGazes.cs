@@ -3,6 +3,7 @@ using UnityEngine.UI;
 using UnityEngine.Video;
 using System.IO;
 using System.Collections.Generic;
+using System.Globalization;
 
 /// <summary>
 /// Replays the video once with every saved CSV drawn over it, all in the same red.
@@ -49,8 +50,8 @@ public class PlayAllGazes : MonoBehaviour
         if (rt == null)
         {
             Debug.LogError("videoPlayer.targetTexture が設定されていません");
-            // Without a target texture the overlay is never created, and later F2 playback would
-            // fail on the missing texture.
+            // Without a target texture the overlay is never created, so F2 playback does not
+            // start.
             return;
         }
         texW = rt.width;
@@ -123,6 +124,9 @@ public class PlayAllGazes : MonoBehaviour
 
     void StartCSVPlayback()
     {
+        // Start made no overlay to draw on, having found no target texture.
+        if (overlayTex == null) return;
+
         // 既存データクリア
         allDatasets.Clear();
 
@@ -146,12 +150,12 @@ public class PlayAllGazes : MonoBehaviour
                 // ヘッダ行はスキップ
                 if (line.StartsWith("Frame")) continue;
                 var parts = line.Split(',');
-                // Rows need all five recorded columns; only frame, X and Y are used, and float
-                // parsing follows the current culture.
+                // Rows need all five recorded columns; only frame, X and Y are used, and floats
+                // are read with a '.' decimal point whatever the current culture.
                 if (parts.Length >= 5
                     && ulong.TryParse(parts[0], out var frame)
-                    && float.TryParse(parts[1], out var x)
-                    && float.TryParse(parts[2], out var y))
+                    && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
+                    && float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
                 {
                     // A repeated frame number keeps the last row, since the recorder may write one
                     // frame over several updates.

@@ -4,6 +4,7 @@ using UnityEngine.Video;
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Globalization;
 
 /// <summary>
 /// Combines recording (F1) and replay (F2) on one video; the two modes are kept exclusive by
@@ -147,7 +148,7 @@ public class RecordAndPlayGaze : MonoBehaviour
                 // 現在の注視点を描画
                 DrawCircleAt(eyeTribe.GazeX, eyeTribe.GazeY, Color.red);
                 // CSV に書き出し
-                writer.WriteLine($"{frameNum},{eyeTribe.GazeX:F3},{eyeTribe.GazeY:F3},{eyeTribe.IsFixated},{eyeTribe.IsTracking}");
+                writer.WriteLine(FormattableString.Invariant($"{frameNum},{eyeTribe.GazeX:F3},{eyeTribe.GazeY:F3},{eyeTribe.IsFixated},{eyeTribe.IsTracking}"));
             }
             //CSV再生モード
             else if (isPlayback)
@@ -252,8 +253,8 @@ public class RecordAndPlayGaze : MonoBehaviour
                 var parts = line.Split(',');
                 if (parts.Length >= 5
                     && ulong.TryParse(parts[0], out var frame)
-                    && float.TryParse(parts[1], out var x)
-                    && float.TryParse(parts[2], out var y))
+                    && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
+                    && float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
                 {
                     data[frame] = new Vector2(x, y);
                 }

@@ -104,8 +104,8 @@ public class RecordGaze : MonoBehaviour
                 DrawGazeCircle();
                 // CSV に書き出し
                 writer.WriteLine($"{frameNum}," +
-                                  $"{eyeTribe.GazeX:F3}," +
-                                  $"{eyeTribe.GazeY:F3}," +
+                                  FormattableString.Invariant($"{eyeTribe.GazeX:F3},") +
+                                  FormattableString.Invariant($"{eyeTribe.GazeY:F3},") +
                                   $"{eyeTribe.IsFixated}," +
                                   $"{eyeTribe.IsTracking}");
             }

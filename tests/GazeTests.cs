@@ -1,10 +1,12 @@
 using UnityEngine;
 using UnityEngine.Video;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -31,6 +33,9 @@ sealed class Tracker : IDisposable
     }
 
     public void Send(string line) { writer.WriteLine(line); }
+
+    // Ends the stream EyeTribeTCP reads, while still taking its heartbeats.
+    public void CloseSending() { client.Client.Shutdown(SocketShutdown.Send); }
 
     public void Dispose()
     {
@@ -64,6 +69,7 @@ public class GazeTests : IDisposable
 
     public void Dispose()
     {
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         scene?.Destroy();
         tracker?.Dispose();
         Directory.Delete(dir, true);
@@ -92,6 +98,9 @@ public class GazeTests : IDisposable
         Assert.True(SpinWait.SpinUntil(() => Eye.GazeX == x && Eye.GazeY == y, 5000));
     }
 
+    // Numbers written in this culture take a decimal comma, as on a German system.
+    static void CommaCulture() { CultureInfo.CurrentCulture = new CultureInfo("de-DE"); }
+
     Color Pixel(int x, int y) { return ((Texture2D)scene.overlayImage.texture).GetPixels()[y * 640 + x]; }
 
     [Fact]
@@ -119,6 +128,15 @@ public class GazeTests : IDisposable
     }
 
     [Fact]
+    public void LiveGaze_TrackerEndsItsStream_TheReceiveLoopEnds()
+    {
+        Load("overlay");
+        tracker.CloseSending();
+        var receive = (Thread)typeof(EyeTribeTCP).GetField("receiveThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Eye);
+        Assert.True(receive.Join(5000));
+    }
+
+    [Fact]
     public void LiveGaze_NoTracker_LogsTheFailureAndStaysAtZero()
     {
         Load("overlay", withTracker: false);
@@ -141,10 +159,11 @@ public class GazeTests : IDisposable
     }
 
     [Fact]
-    public void Record_F1WritesARowEachFrameUntilTheClipsLastFrame()
+    public void Record_F1WritesARowEachFrameUntilTheClipsLastFrame_WithADecimalPointInAnyCulture()
     {
         Load("record", 3);
         Gaze(960.5f, 540);
+        CommaCulture();
         scene.Step(KeyCode.F1);
         scene.Step();
         scene.Step();
@@ -190,6 +209,17 @@ public class GazeTests : IDisposable
     }
 
     [Fact]
+    public void Play_ReadsADecimalPointInACommaCulture()
+    {
+        Directory.CreateDirectory(Result());
+        File.WriteAllLines(Result("a.csv"), new[] { "Frame,X,Y,Fix,Track", "0,960.5,540.5,True,True" });
+        Load("play", 1, withTracker: false);
+        CommaCulture();
+        scene.Step(KeyCode.F2);
+        Assert.Equal(Red, Pixel(320, 180));
+    }
+
+    [Fact]
     public void Play_NoResultFolder_SaysSoAndPlaysNothing()
     {
         Load("play", withTracker: false);
@@ -205,6 +235,7 @@ public class GazeTests : IDisposable
         File.WriteAllLines(Result("M01.csv"), new[] { "Frame,X,Y,Fix,Track", "0,480,270,True,True" });
         Load("recordandplay");
         Gaze(960, 540);
+        CommaCulture();
         scene.Step(KeyCode.F1);
         scene.Step();
         scene.Step(KeyCode.F2);
