@@ -55,6 +55,7 @@ public class GazeTests : IDisposable
     readonly string       dir    = Directory.CreateTempSubdirectory("gaze").FullName;
     readonly StringWriter output = new StringWriter();
     readonly TextWriter   log;
+    readonly CultureInfo  culture = CultureInfo.CurrentCulture;
     Tracker tracker;
     Scene   scene;
 
@@ -69,7 +70,7 @@ public class GazeTests : IDisposable
 
     public void Dispose()
     {
-        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        CultureInfo.CurrentCulture = culture;
         scene?.Destroy();
         tracker?.Dispose();
         Directory.Delete(dir, true);
