@@ -31,7 +31,7 @@ public class RecordAndPlayGaze : MonoBehaviour
     public Text frameText, statusText;
 
     // CSV 再生用データリスト
-    private List<(Dictionary<ulong,Vector2> data, bool skipLog)> allDatasets = new ();
+    private List<(Dictionary<ulong,Vector2> data, bool drawBlue)> allDatasets = new ();
 
     // オーバーレイ用テクスチャ
     private Texture2D overlayTex;
@@ -157,10 +157,10 @@ public class RecordAndPlayGaze : MonoBehaviour
                 // 各 dataset ごとにログ用文字列を組み立て
                 for (int i = 0; i < allDatasets.Count; i++)
                 {
-                    var (ds, skipLog) = allDatasets[i];
+                    var (ds, drawBlue) = allDatasets[i];
                     if (ds.TryGetValue(frameNum, out var xy))
                     {
-                        var col = skipLog ? Color.blue : Color.red;
+                        var col = drawBlue ? Color.blue : Color.red;
                         DrawCircleAt(xy.x, xy.y, col);
 
                         logLine += $"X{i+1}={xy.x:F3},Y{i+1}={xy.y:F3},";
@@ -261,8 +261,8 @@ public class RecordAndPlayGaze : MonoBehaviour
             }
             
             // ファイル名に 'M' を含むかどうかを判定
-            bool skipLog = Path.GetFileName(file).IndexOf("M", StringComparison.OrdinalIgnoreCase) >= 0;
-            allDatasets.Add((data, skipLog));
+            bool drawBlue = Path.GetFileName(file).IndexOf("M", StringComparison.OrdinalIgnoreCase) >= 0;
+            allDatasets.Add((data, drawBlue));
             Debug.Log($"{Path.GetFileName(file)} を読み込みました");
         }
         // CSV映像再生モード開始
