@@ -156,13 +156,12 @@ public class EyeTribeTCP : MonoBehaviour
                         if (msg?.values?.frame != null)
                         {
                             var f = msg.values.frame;
-                            // Only bit 0 of state is read as tracking; e.g. state 7 gives true,
-                            // state 6 gives false.
-                            bool trackingState = ((f.state & 1) != 0);
                             GazeX     = f.avg.x;
                             GazeY     = f.avg.y;
                             IsFixated = f.fix;
-                            IsTracking= trackingState;
+                            // Only bit 0 of state is read as tracking; e.g. state 7 gives true,
+                            // state 6 gives false.
+                            IsTracking= (f.state & 1) != 0;
                             if (IsDebugmode){
                                 Debug.Log($"x={GazeX:F3}, y={GazeY:F3}, fix={IsFixated}, tracking={IsTracking}");
                             }
